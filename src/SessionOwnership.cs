@@ -450,6 +450,53 @@ namespace SuporteRemoto
             if (residual) throw new System.IO.IOException("Dados de registro concorrentes preservados; limpeza residual.");
         }
 
+        /// <summary>
+        /// Recovery after a crash: the live leases are gone, so each journaled registry resource is
+        /// found by its Hive, View, Sid and Path. The key goes only while OwnerSession still holds
+        /// this journal's id and its Stamp is unchanged; anything else is preserved.
+        /// </summary>
+        internal void RemoveRecoveredRegistry()
+        {
+            bool residual = false;
+            foreach (KeyValuePair<string, Dictionary<string, string>> resource in Journal.Resources)
+            {
+                if (resource.Value["Type"] != "registry") continue;
+                string id = resource.Key;
+                Dictionary<string, string> fields = resource.Value;
+                RegistryHive hive = (RegistryHive)Enum.Parse(typeof(RegistryHive), fields["Hive"]);
+                RegistryView view = (RegistryView)Enum.Parse(typeof(RegistryView), fields["View"]);
+                // CurrentUser is reached as HKEY_USERS\<Sid>, whichever account recovers.
+                bool user = hive == RegistryHive.CurrentUser;
+                string path = user ? fields["Sid"] + @"\" + fields["Path"] : fields["Path"];
+                try
+                {
+                    Journal.Remove(id, delegate()
+                    {
+                        using (RegistryKey root = RegistryKey.OpenBaseKey(user ? RegistryHive.Users : hive, view))
+                        {
+                            string kept = null;
+                            using (RegistryKey profile = user ? root.OpenSubKey(fields["Sid"]) : null)
+                            using (RegistryKey parent = root.OpenSubKey(path))
+                            using (RegistryKey server = parent == null ? null : parent.OpenSubKey("Server"))
+                            {
+                                // An unloaded profile hides the key; it is not proof of removal.
+                                if (user && profile == null) kept = "preservado (perfil do usuário não carregado)";
+                                else if (parent == null) return;
+                                else if (!Equals(parent.GetValue("OwnerSession"), Journal.Id)) kept = "preservado (chave de outra origem)";
+                                else if (server == null || SessionJournal.Stamp(parent, server) != fields["Stamp"]) kept = "preservado (chave alterada)";
+                            }
+                            if (kept != null) { Journal.Observe(id, kept); throw new IOException("Dados de registro concorrentes preservados."); }
+                            // The keys are deleted only after their handles are closed.
+                            root.DeleteSubKey(path + @"\Server", false);
+                            root.DeleteSubKey(path, false);
+                        }
+                    });
+                }
+                catch (IOException) { residual = true; }
+            }
+            if (residual) throw new IOException("Dados de registro concorrentes preservados; limpeza residual.");
+        }
+
         private sealed class RegistryLease {
             internal Microsoft.Win32.RegistryKey Base, Parent, Server;
             internal Microsoft.Win32.RegistryHive Hive;
