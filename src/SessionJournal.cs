@@ -162,11 +162,11 @@ namespace SuporteRemoto
         }
         else
         {
-          string[] very = { "FormatVersion", "UserSid", "SessionDir", "TunnelName", "Stage",
+          string[] expectedNames = { "FormatVersion", "UserSid", "SessionDir", "TunnelName", "Stage",
             "VendorDirectoryExisted", "VendorLogExisted" };
           // On reopen the key must hold exactly these seven values and at most a Resources subkey.
           // Any extra or missing name fails, even before the per-value checks.
-          if (key.ValueCount != very.Length || key.GetValueNames().Any(name => !very.Contains(name)) ||
+          if (key.ValueCount != expectedNames.Length || key.GetValueNames().Any(name => !expectedNames.Contains(name)) ||
               key.GetSubKeyNames().Any(name => name != "Resources"))
             throw new IOException("Schema de journal inválido.");
           foreach (string existing in new [] { "VendorDirectoryExisted", "VendorLogExisted" })
