@@ -330,7 +330,7 @@ namespace SuporteRemoto
         internal void ConfigureRegistry(byte[] encrypted, byte[] controlPassword, string accessControl)
         {
             RegistryView view = Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32;
-            RegistryLease lease = new RegistryLease { Hive = RegistryHive.CurrentUser, View = view, Sid = System.Security.Principal.WindowsIdentity.GetCurrent().User.Value };
+            RegistryLease lease = new RegistryLease { Hive = RegistryHive.CurrentUser, View = view, Sid = WindowsIdentity.GetCurrent().User.Value };
             // The intent is journaled before the key exists, so a crash after creation still
             // leaves a record naming the hive, view, SID and path.
             if (Journal != null) Journal.Intent("registry-user", "registry", new[] { "Hive", lease.Hive.ToString(), "View", view.ToString(), "Sid", lease.Sid, "Path", @"Software\TightVNC", "CreatedKey", "true", "Stamp", "" });
@@ -372,7 +372,7 @@ namespace SuporteRemoto
             lease.Server.SetValue(name, value, kind);
             // A byte array is cloned so that later changes to the caller's buffer cannot change
             // what cleanup compares against.
-            lease.Values.Add(name, value is byte[] ? (byte[])((byte[])value).Clone() : value);
+            lease.Values.Add(name, value is byte[] ? ((byte[])value).Clone() : value);
             // Both the value and its kind are recorded before the read-back check. A mismatch
             // still leaves the value eligible for cleanup.
             lease.Kinds.Add(name, kind);
@@ -447,7 +447,7 @@ namespace SuporteRemoto
             // The list is cleared even when residual data remains, so a second call does nothing.
             // The residual is reported once, after all leases have been handled.
             registry.Clear();
-            if (residual) throw new System.IO.IOException("Dados de registro concorrentes preservados; limpeza residual.");
+            if (residual) throw new IOException("Dados de registro concorrentes preservados; limpeza residual.");
         }
 
         /// <summary>
@@ -498,14 +498,14 @@ namespace SuporteRemoto
         }
 
         private sealed class RegistryLease {
-            internal Microsoft.Win32.RegistryKey Base, Parent, Server;
-            internal Microsoft.Win32.RegistryHive Hive;
-            internal Microsoft.Win32.RegistryView View;
+            internal RegistryKey Base, Parent, Server;
+            internal RegistryHive Hive;
+            internal RegistryView View;
             internal string Sid;
-            internal readonly System.Collections.Generic.Dictionary<string, object> Values = new System.Collections.Generic.Dictionary<string, object>(System.StringComparer.OrdinalIgnoreCase);
-            internal readonly System.Collections.Generic.Dictionary<string, Microsoft.Win32.RegistryValueKind> Kinds = new System.Collections.Generic.Dictionary<string, Microsoft.Win32.RegistryValueKind>(System.StringComparer.OrdinalIgnoreCase);
+            internal readonly Dictionary<string, object> Values = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
+            internal readonly Dictionary<string, RegistryValueKind> Kinds = new Dictionary<string, RegistryValueKind>(StringComparer.OrdinalIgnoreCase);
         }
-        private readonly System.Collections.Generic.List<RegistryLease> registry = new System.Collections.Generic.List<RegistryLease>();
+        private readonly List<RegistryLease> registry = new List<RegistryLease>();
         /// <summary>
         /// Laid out like the Win32 SECURITY_ATTRIBUTES struct. Inherit is left at 0, so the created
         /// key handle is not inheritable.
