@@ -318,7 +318,7 @@ namespace SuporteRemoto
                 if (status != 0) { if (handle != null) handle.Dispose(); throw new Win32Exception(status); }
                 // A disposition of 1 is REG_CREATED_NEW_KEY. Any other value means the key was
                 // opened, not created, so it is released and the session refuses.
-                if (disposition != 1) { handle.Dispose(); throw new IOException("Há um TightVNC instalado ou em execução neste computador; o atendimento não pode iniciar sem alterá-lo (aquisição concorrente de registro)"); }
+                if (disposition != 1) { handle.Dispose(); throw new IOException(Conflict + " (aquisição concorrente de registro)"); }
                 // Ownership of the handle passes to the RegistryKey. The unmanaged descriptor
                 // buffers are still freed in finally.
                 return RegistryKey.FromHandle(handle, view);
